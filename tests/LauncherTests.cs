@@ -6,14 +6,17 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using MatRempitLauncher;
+using UpdateServerStandIn;
 using Xunit;
 
 // The launcher's jobs, through its own code. Form tests need an X display
 // (xvfb-run); the form's private members are reached by reflection.
-public class LauncherTests {
+public class LauncherTests : IDisposable {
   const string Hash = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
   static readonly string LogFile = Path.Combine(Environment.GetFolderPath(
     Environment.SpecialFolder.LocalApplicationData), "MatRempit", "launcher.log");
+  readonly string tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+  public void Dispose() { Directory.Delete(tmp, true); }
 
   static object Call(object o, string name, params object[] a) {
     try { return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, a); }
@@ -57,5 +60,15 @@ public class LauncherTests {
     LauncherForm f = new LauncherForm(new[] { "--updates", "http://127.0.0.1:" + FreePort() + "/" });
     Call(f, "Work");
     Assert.Contains("STOPPED: Can't reach the game's update server", File.ReadAllText(LogFile));
+  }
+
+  [Fact]
+  public void CheckRefusesTheStandInsList() {
+    File.WriteAllText(Path.Combine(tmp, "a.txt"), "a");
+    int port = FreePort();
+    using (UpdateServer.Serve(tmp, port, "0.4"))
+      Call(new LauncherForm(new[] { "--updates", "http://127.0.0.1:" + port + "/" }), "Work");
+    string log = File.ReadAllText(LogFile);
+    Assert.Contains("STOPPED: The update list didn't pass the security check", log);
   }
 }
