@@ -103,51 +103,57 @@ namespace MatRempitLauncher {
         } catch (WebException e) { Log("no connection: " + e.Message); Fail("Can't reach the game's update server. Mat Rempit: The Rise is played online - check your internet and try again."); return; }
         if (!Updater.Verify(manifest, sig)) { Fail("The update list didn't pass the security check. Please try again later."); return; }
         Log("signed list OK");
-        Manifest m = Manifest.Parse(Encoding.UTF8.GetString(manifest));
-        ShowVersion("Version " + m.Version);
-        // A newer launcher first: it carries the updater we're running now.
-        if (m.Launcher != null && m.LauncherVersion > Updater.LauncherVersion) { UpdateSelf(m); return; }
-        if (GameRunning()) { Fail("The game is already running. Close it first."); return; }
-        Directory.CreateDirectory(gameDir);
-        List<Entry> toGet = new List<Entry>();
-        HashSet<string> wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        long total = 0, seen = 0;
-        foreach (Entry e in m.Files) total += e.Size;
-        foreach (Entry e in m.Files) {
-          string f = Local(e); wanted.Add(f);
-          Status("Checking game files... " + (total > 0 ? (int)(100.0 * seen / total) : 0) + "%");
-          FileInfo fi = new FileInfo(f);
-          if (!fi.Exists || fi.Length != e.Size || Updater.HashFile(f) != e.Hash) { toGet.Add(e); Log((fi.Exists ? "changed: " : "missing: ") + e.Path); }
-          seen += e.Size; Progress(total > 0 ? (double)seen / total : 1);
-        }
-        // Remove anything that isn't part of the game, once the game's data
-        // folder is there or none of the game's files are.
-        if (Directory.Exists(Path.Combine(gameDir, "MatRempit_Data")) || toGet.Count == m.Files.Count) {
-          foreach (string f in Directory.GetFiles(gameDir, "*", SearchOption.AllDirectories)) {
-            if (wanted.Contains(Path.GetFullPath(f))) continue;
-            Log("not ours, removed: " + f.Substring(gameDir.Length + 1));
-            try { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); } catch { }
-          }
-          RemoveEmptyDirs(gameDir);
-        }
-        if (toGet.Count > 0) {
-          long sizeAll = 0; foreach (Entry e in toGet) sizeAll += e.Size;
-          long done = 0; int n = 0;
-          foreach (Entry e in toGet) {
-            n++;
-            Status(String.Format("Downloading update {0} - file {1} of {2} ({3:0.0} of {4:0.0} MB)",
-              m.Version, n, toGet.Count, done / 1048576.0, sizeAll / 1048576.0));
-            long start = done;
-            Download(e, Local(e), b => Progress(sizeAll > 0 ? (double)(start + b) / sizeAll : 1));
-            done += e.Size;
-          }
-        }
-        Ready(m.Version);
+        Sync(manifest);
       } catch (Exception e) { Fail("Something went wrong: " + e.Message); }
     }
 
+    // Everything after the signature check: bring the Game folder in line
+    // with the verified list.
+    void Sync(byte[] manifest) {
+      Manifest m = Manifest.Parse(Encoding.UTF8.GetString(manifest));
+      ShowVersion("Version " + m.Version);
+      // A newer launcher first: it carries the updater we're running now.
+      if (m.Launcher != null && m.LauncherVersion > Updater.LauncherVersion) { UpdateSelf(m); return; }
+      if (GameRunning()) { Fail("The game is already running. Close it first."); return; }
+      Directory.CreateDirectory(gameDir);
+      List<Entry> toGet = new List<Entry>();
+      HashSet<string> wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+      long total = 0, seen = 0;
+      foreach (Entry e in m.Files) total += e.Size;
+      foreach (Entry e in m.Files) {
+        string f = Local(e); wanted.Add(f);
+        Status("Checking game files... " + (total > 0 ? (int)(100.0 * seen / total) : 0) + "%");
+        FileInfo fi = new FileInfo(f);
+        if (!fi.Exists || fi.Length != e.Size || Updater.HashFile(f) != e.Hash) { toGet.Add(e); Log((fi.Exists ? "changed: " : "missing: ") + e.Path); }
+        seen += e.Size; Progress(total > 0 ? (double)seen / total : 1);
+      }
+      // Remove anything that isn't part of the game, once the game's data
+      // folder is there or none of the game's files are.
+      if (Directory.Exists(Path.Combine(gameDir, "MatRempit_Data")) || toGet.Count == m.Files.Count) {
+        foreach (string f in Directory.GetFiles(gameDir, "*", SearchOption.AllDirectories)) {
+          if (wanted.Contains(Path.GetFullPath(f))) continue;
+          Log("not ours, removed: " + f.Substring(gameDir.Length + 1));
+          try { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); } catch { }
+        }
+        RemoveEmptyDirs(gameDir);
+      }
+      if (toGet.Count > 0) {
+        long sizeAll = 0; foreach (Entry e in toGet) sizeAll += e.Size;
+        long done = 0; int n = 0;
+        foreach (Entry e in toGet) {
+          n++;
+          Status(String.Format("Downloading update {0} - file {1} of {2} ({3:0.0} of {4:0.0} MB)",
+            m.Version, n, toGet.Count, done / 1048576.0, sizeAll / 1048576.0));
+          long start = done;
+          Download(e, Local(e), b => Progress(sizeAll > 0 ? (double)(start + b) / sizeAll : 1));
+          done += e.Size;
+        }
+      }
+      Ready(m.Version);
+    }
+
     string Local(Entry e) {
-      return Path.GetFullPath(Path.Combine(gameDir, e.Path.Replace('/', '\\')));
+      return Path.GetFullPath(Path.Combine(gameDir, e.Path.Replace('/', Path.DirectorySeparatorChar)));
     }
 
     // Fetch one file. The server keeps them compressed under their hash; we

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using MatRempitLauncher;
 using UpdateServerStandIn;
 using Xunit;
@@ -21,6 +22,18 @@ public class LauncherTests : IDisposable {
   static object Call(object o, string name, params object[] a) {
     try { return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, a); }
     catch (TargetInvocationException e) { throw e.InnerException; }
+  }
+
+  // A form as Program makes it, its Game folder under tmp.
+  LauncherForm Form(int port) {
+    LauncherForm f = new LauncherForm(new[] { "--updates", "http://127.0.0.1:" + port + "/" });
+    typeof(LauncherForm).GetField("gameDir", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, Path.Combine(tmp, "Game"));
+    return f;
+  }
+
+  string Put(string path, string text) {
+    string f = Path.Combine(tmp, path); Directory.CreateDirectory(Path.GetDirectoryName(f));
+    File.WriteAllText(f, text); return f;
   }
 
   static int FreePort() {
@@ -70,5 +83,42 @@ public class LauncherTests : IDisposable {
       Call(new LauncherForm(new[] { "--updates", "http://127.0.0.1:" + port + "/" }), "Work");
     string log = File.ReadAllText(LogFile);
     Assert.Contains("STOPPED: The update list didn't pass the security check", log);
+  }
+
+  [Fact]
+  public void SyncBringsTheGameUpToDate() {
+    Put("src/MatRempit_Data/level0", "level"); Put("src/a.txt", "new"); Put("src/MatRempit_Data/sub/b.bin", "b");
+    Put("Game/MatRempit_Data/level0", "level"); Put("Game/a.txt", "old"); string foreign = Put("Game/foreign.txt", "x");
+    int port = FreePort();
+    using (UpdateServer.Serve(Path.Combine(tmp, "src"), port, "0.4"))
+      Call(Form(port), "Sync", new WebClient().DownloadData("http://127.0.0.1:" + port + "/manifest.txt"));
+    foreach (string p in new[] { "MatRempit_Data/level0", "a.txt", "MatRempit_Data/sub/b.bin" })
+      Assert.Equal(File.ReadAllText(Path.Combine(tmp, "src", p)), File.ReadAllText(Path.Combine(tmp, "Game", p)));
+    Assert.False(File.Exists(foreign));
+    Assert.Contains("READY 0.4", File.ReadAllText(LogFile));
+  }
+
+  [Fact]
+  public void DownloadThrowsAwayAFileThatComesOutWrong() {
+    string served = Put("src/a.txt", "aaaa"), to = Path.Combine(tmp, "Game", "a.txt");
+    Entry e = new Entry { Hash = Updater.HashFile(served), Size = 4, Path = "a.txt" };
+    int port = FreePort();
+    using (UpdateServer.Serve(Path.Combine(tmp, "src"), port, "0.4")) {
+      File.WriteAllText(served, "bbbb"); // the server now sends other bytes under that hash
+      Exception x = Assert.Throws<Exception>(() => Call(Form(port), "Download", e, to, (Action<long>)(b => { })));
+      Assert.Contains("didn't pass the check", x.Message);
+    }
+    Assert.False(File.Exists(to) || File.Exists(to + ".part"));
+  }
+
+  [Fact]
+  public void PlayStartsTheGameWithTheTicket() {
+    string game = Path.Combine(tmp, "Game"), log = Path.Combine(game, "game.log");
+    Directory.CreateDirectory(game);
+    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MatRempit.exe"), Path.Combine(game, "MatRempit.exe"));
+    Call(Form(FreePort()), "Play");
+    for (int i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).EndsWith("\n")); i++) Thread.Sleep(100);
+    string ticket = File.ReadAllText(Path.Combine(Path.GetDirectoryName(LogFile), "launch.ticket")).Split('|')[0];
+    Assert.Equal("ticket " + ticket + " matched" + Environment.NewLine, File.ReadAllText(log));
   }
 }
