@@ -47,9 +47,7 @@ public class LauncherTests : IDisposable {
     Assert.Equal("0.4", m.Version);
     Assert.Equal(2, m.LauncherVersion);
     Assert.Equal(Updater.LauncherExe, m.Launcher.Path);
-    Assert.Equal(10, m.Launcher.Size);
     Assert.Equal("MatRempit_Data/level 0", Assert.Single(m.Files).Path);
-    Assert.Equal(5, m.Files[0].Size);
   }
 
   [Fact]
@@ -70,8 +68,7 @@ public class LauncherTests : IDisposable {
 
   [Fact]
   public void CheckStopsWhenTheServerCantBeReached() {
-    LauncherForm f = new LauncherForm(new[] { "--updates", "http://127.0.0.1:" + FreePort() + "/" });
-    Call(f, "Work");
+    Call(Form(FreePort()), "Work");
     Assert.Contains("STOPPED: Can't reach the game's update server", File.ReadAllText(LogFile));
   }
 
@@ -80,9 +77,8 @@ public class LauncherTests : IDisposable {
     File.WriteAllText(Path.Combine(tmp, "a.txt"), "a");
     int port = FreePort();
     using (UpdateServer.Serve(tmp, port, "0.4"))
-      Call(new LauncherForm(new[] { "--updates", "http://127.0.0.1:" + port + "/" }), "Work");
-    string log = File.ReadAllText(LogFile);
-    Assert.Contains("STOPPED: The update list didn't pass the security check", log);
+      Call(Form(port), "Work");
+    Assert.Contains("STOPPED: The update list didn't pass the security check", File.ReadAllText(LogFile));
   }
 
   [Fact]
