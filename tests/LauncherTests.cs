@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using MatRempitLauncher;
@@ -19,8 +18,8 @@ public class LauncherTests : IDisposable {
   readonly string tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
   public void Dispose() { Directory.Delete(tmp, true); }
 
-  static object Call(object o, string name, params object[] a) {
-    try { return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, a); }
+  static void Call(object o, string name, params object[] a) {
+    try { o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, a); }
     catch (TargetInvocationException e) { throw e.InnerException; }
   }
 
@@ -59,11 +58,9 @@ public class LauncherTests : IDisposable {
   }
 
   [Fact]
-  public void VerifyRefusesListsNotSignedByTheMakers() {
-    byte[] data = Encoding.UTF8.GetBytes("MRTR-PC 1\nversion 0.4\n");
-    using (RSACryptoServiceProvider k = new RSACryptoServiceProvider(2048))
-      Assert.False(Updater.Verify(data, k.SignData(data, "SHA256")));
-    Assert.False(Updater.Verify(data, null));
+  public void VerifyRefusesAMissingSignature() {
+    // A list signed with another key: CheckRefusesTheStandInsList.
+    Assert.False(Updater.Verify(Encoding.UTF8.GetBytes("MRTR-PC 1\nversion 0.4\n"), null));
   }
 
   [Fact]
