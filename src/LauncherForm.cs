@@ -206,9 +206,9 @@ namespace MatRempitLauncher {
         byte[] t = new byte[24];
         using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(t);
         string ticket = Updater.Hex(t);
-        string flags = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MatRempit");
-        Directory.CreateDirectory(flags);
-        File.WriteAllText(Path.Combine(flags, "launch.ticket"), ticket + "|" + DateTime.UtcNow.Ticks);
+        string ticketDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MatRempit");
+        Directory.CreateDirectory(ticketDir);
+        File.WriteAllText(Path.Combine(ticketDir, "launch.ticket"), ticket + "|" + DateTime.UtcNow.Ticks);
         Process.Start(new ProcessStartInfo(exe, "-launch " + ticket) { WorkingDirectory = gameDir, UseShellExecute = false });
         Log("PLAY");
         Close();
