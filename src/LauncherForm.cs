@@ -71,7 +71,7 @@ namespace MatRempitLauncher {
     void Status(string s) { Ui(() => status.Text = s); }
     // A running record of what happened, written to the log file.
     void Log(string s) { try { File.AppendAllText(logFile, DateTime.Now.ToString("HH:mm:ss") + " " + s + Environment.NewLine); } catch { } }
-    void Progress(double k) { Ui(() => bar.Value = Math.Max(0, Math.Min(1000, (int)(k * 1000)))); }
+    void Progress(double k) { Ui(() => bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(k * bar.Maximum)))); }
     void ShowVersion(string s) { Ui(() => Controls["ver"].Text = s); }
 
     void Fail(string why) {
